@@ -1,0 +1,60 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace officeai_server_app.UserControl
+{
+    /// <summary>
+    /// AddModelDialog.xaml 的交互逻辑
+    /// </summary>
+    public partial class AddModelDialog : System.Windows.Controls.Border
+    {
+        public AddModelDialog()
+        {
+            InitializeComponent();
+        }
+
+        
+        private void AddModelBtn_Click(object sender, RoutedEventArgs e)
+        {
+            
+            // Trimming makes a whitespace-only name count as empty.
+            string strInputValue = ModelNameInput.Text.Trim();
+            if (string.IsNullOrEmpty(strInputValue))
+            {
+                MessageBox.Show("模型名称不能为空！");
+                return;
+            }
+
+            // Only the per-user install location, LocalApplicationData\Programs\ollama, is
+            // checked.
+            string strExePath = System.IO.Path.Combine(System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Programs"), "ollama", "ollama.exe");
+            if (!System.IO.File.Exists(strExePath))
+            {
+                MessageBox.Show("ollama.exe不存在，请先安装ollama！");
+                return;
+            }
+
+            // Quotes are stripped before wrapping the name in quotes, so the name always reaches
+            // the runner as one argument to pull.
+            string strArgs = string.Format("pull \"{0}\"", strInputValue.Replace("\"", string.Empty));
+            System.Diagnostics.Process process = new System.Diagnostics.Process
+            {
+                StartInfo = { FileName = strExePath, Arguments = strArgs, UseShellExecute = false, CreateNoWindow = true }
+            };
+            process.Start();
+            // This blocks the UI thread until the download finishes, so the dialog stays
+            // unresponsive for the whole pull.
+            process.WaitForExit();
+            MessageBox.Show("模型添加成功！");
+        }
+
+        private void FillModelNameBtn_Click(object sender, RoutedEventArgs e)
+        {
+            // Only the suggestion buttons use this handler, and their Content is the model name.
+            Button btn = sender as Button;
+            string textStr = btn.Content.ToString();
+            ModelNameInput.Text = textStr;
+        }
+    }
+}
