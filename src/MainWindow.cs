@@ -937,6 +937,15 @@ namespace officeai_server_app
 
         private void AddModelButton_Click(object sender, RoutedEventArgs e)
         {
+            _ = new Window
+            {
+                Title = "添加模型",
+                Owner = this,
+                Content = new UserControl.AddModelDialog(),
+                SizeToContent = SizeToContent.WidthAndHeight,
+                ResizeMode = ResizeMode.NoResize,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner
+            }.ShowDialog();
         }
 
         private void ViewLogsMenuItem_Click(object sender, RoutedEventArgs e)

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -15,7 +16,7 @@ namespace officeai_server_app.UserControl
         }
 
         
-        private void AddModelBtn_Click(object sender, RoutedEventArgs e)
+        private async void AddModelBtn_Click(object sender, RoutedEventArgs e)
         {
             
             // Trimming makes a whitespace-only name count as empty.
@@ -43,9 +44,8 @@ namespace officeai_server_app.UserControl
                 StartInfo = { FileName = strExePath, Arguments = strArgs, UseShellExecute = false, CreateNoWindow = true }
             };
             process.Start();
-            // This blocks the UI thread until the download finishes, so the dialog stays
-            // unresponsive for the whole pull.
-            process.WaitForExit();
+            // The wait runs off the UI thread, so the dialog stays responsive during the pull.
+            await Task.Run(() => process.WaitForExit());
             MessageBox.Show("模型添加成功！");
         }
 
