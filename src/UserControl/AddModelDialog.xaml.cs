@@ -39,14 +39,18 @@ namespace officeai_server_app.UserControl
             // Quotes are stripped before wrapping the name in quotes, so the name always reaches
             // the runner as one argument to pull.
             string strArgs = string.Format("pull \"{0}\"", strInputValue.Replace("\"", string.Empty));
-            System.Diagnostics.Process process = new System.Diagnostics.Process
+            using (System.Diagnostics.Process process = new System.Diagnostics.Process
             {
                 StartInfo = { FileName = strExePath, Arguments = strArgs, UseShellExecute = false, CreateNoWindow = true }
-            };
-            process.Start();
-            // The wait runs off the UI thread, so the dialog stays responsive during the pull.
-            await Task.Run(() => process.WaitForExit());
-            MessageBox.Show("模型添加成功！");
+            })
+            {
+                process.Start();
+                // The wait runs off the UI thread, so the dialog stays responsive during the pull.
+                await Task.Run(() => process.WaitForExit());
+                // A non-zero exit code means the pull failed, e.g. an unknown model name or a
+                // network error.
+                MessageBox.Show(process.ExitCode == 0 ? "模型添加成功！" : "模型添加失败，请检查模型名称或网络！");
+            }
         }
 
         private void FillModelNameBtn_Click(object sender, RoutedEventArgs e)
