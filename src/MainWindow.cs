@@ -619,10 +619,12 @@ namespace officeai_server_app
                     UseShellExecute = false,
                     CreateNoWindow = true,
                 };
-                Process.Start(startInfo);
+                // Disposing only releases this app's handle; the server keeps running.
+                Process.Start(startInfo)?.Dispose();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _AppLogger.Error(ex, "启动服务失败，路径：" + exePath);
             }
         }
 
