@@ -103,7 +103,7 @@ namespace officeai_server_app
             _OllamaServerExePath = Path.Combine(_LocalProgramsDir, "ollama", "ollama app.exe");
             _LMStudioServerExePath = Path.Combine(_LocalAppData, "LM-Studio", "LM Studio.exe");
 
-            Title = _App.LangMgrGetStr($"AppTitle") + " v " + builddate;
+            Title = _App.LangMgrGetStr("AppTitle") + " v " + builddate;
         }
 
         /// <summary>
@@ -225,7 +225,8 @@ namespace officeai_server_app
             startListenMessagesTask();
 
             var ollamaEnabled = _IniOp.ReadBool(IniSecGeneral, IniKeyOllaEnabled, true);
-            var lmStudioEnabled = _IniOp.ReadBool(IniSecGeneral, IniKeyLMStudioEnabled, false); var ollamaServerHost = GetServerHostFromIni(IniKeyOllamaAddress, "http://127.0.0.1:11434");
+            var lmStudioEnabled = _IniOp.ReadBool(IniSecGeneral, IniKeyLMStudioEnabled, false);
+            var ollamaServerHost = GetServerHostFromIni(IniKeyOllamaAddress, "http://127.0.0.1:11434");
             var lmStudioServerHost = GetServerHostFromIni(IniKeyLMStudioAddress, "http://127.0.0.1:1234");
             var serverHost = GetServerHostFromIni(IniKeyServerAddress, "http://127.0.0.1:11535");
             if (!string.IsNullOrEmpty(serverHost) && !serverHost.StartsWith("http"))
@@ -306,7 +307,7 @@ namespace officeai_server_app
                     return;
 
                 Dispatcher.Invoke(() => _MainPageVM.CheckOllamaServer.ServerCanBeRun = false);
-                SetStatusTextAsync(_App.LangMgrGetStr($"FetchingOllamaServerConfig"));
+                SetStatusTextAsync(_App.LangMgrGetStr("FetchingOllamaServerConfig"));
 
                 // 检测是否支持 /api/tags 以显示模型
                 bool isTagsSupported = await _HttpHelper.TestGetAsync($"{ollamaServerHost}/api/version");
@@ -317,9 +318,9 @@ namespace officeai_server_app
                         _MainPageVM.CheckOllamaServer,
                         ollamaServerHost,
                         true,
-                        $"{_App.LangMgrGetStr($"Running")}",
+                        _App.LangMgrGetStr("Running"),
                         Brushes.Green);
-                    SetStatusTextAsync(_App.LangMgrGetStr($"OllamaServerConfigSuccess"));
+                    SetStatusTextAsync(_App.LangMgrGetStr("OllamaServerConfigSuccess"));
                 }
                 else
                 {
@@ -335,9 +336,9 @@ namespace officeai_server_app
                             _MainPageVM.CheckOllamaServer,
                             ollamaServerHost,
                             false,
-                            $"{_App.LangMgrGetStr($"NotRunning")}",
+                            _App.LangMgrGetStr("NotRunning"),
                             Brushes.Red);
-                        SetStatusTextAsync(_App.LangMgrGetStr($"ServiceIsNotRunning",
+                        SetStatusTextAsync(_App.LangMgrGetStr("ServiceIsNotRunning",
                             new object[] { "ollama" }));
                     }
                     else
@@ -346,9 +347,9 @@ namespace officeai_server_app
                             _MainPageVM.CheckOllamaServer,
                             ollamaServerHost,
                             false,
-                            $"{_App.LangMgrGetStr($"NotInstalled")}",
+                            _App.LangMgrGetStr("NotInstalled"),
                             Brushes.Red);
-                        SetStatusTextAsync(_App.LangMgrGetStr($"ServiceIsNotInstalled",
+                        SetStatusTextAsync(_App.LangMgrGetStr("ServiceIsNotInstalled",
                             new object[] { "ollama" }));
                     }
 
@@ -356,7 +357,7 @@ namespace officeai_server_app
             }
             catch (Exception ex)
             {
-                SetStatusTextAsync(_App.LangMgrGetStr($"ServiceNotRunningOrInstalled",
+                SetStatusTextAsync(_App.LangMgrGetStr("ServiceNotRunningOrInstalled",
                             new object[] { "ollama" }) + ex.Message);
             }
         }
@@ -710,7 +711,7 @@ namespace officeai_server_app
                     {
                         // 服务状态
                         // http://127.0.0.1:11535
-                        var result = await _HttpHelper.TestGetAsync($"{_MainPageVM.CheckServer.ServerHost}");
+                        var result = await _HttpHelper.TestGetAsync(_MainPageVM.CheckServer.ServerHost);
                         if (result)
                         {
                             serverStatus = true;
@@ -858,7 +859,7 @@ namespace officeai_server_app
                                     var serverHost = await Dispatcher.InvokeAsync(() => _MainPageVM.CheckServer.ServerHost);
                                     try
                                     {
-                                        await sw.WriteLineAsync($"{serverHost}");
+                                        await sw.WriteLineAsync(serverHost);
                                     }
                                     catch (Exception) { }
                                 }
