@@ -162,7 +162,7 @@ namespace officeai_server_app
         /// <summary>
         /// 更新状态文本标签，显示当前操作的状态信息。
         /// </summary>
-        private void SetStatusTextAsync(string text)
+        private void SetStatusText(string text)
         {
             _AppLogger.Information(text);
             Dispatcher.Invoke(() =>
@@ -174,7 +174,7 @@ namespace officeai_server_app
         /// <summary>
         /// 设置服务器状态信息，包括地址、配置状态、文本描述及颜色。
         /// </summary>
-        private void SetServerItemStatusAsync(
+        private void SetServerItemStatus(
             SeverInfoViewModel serverItem,
             string serverHost,
             bool isConfigured,
@@ -307,20 +307,20 @@ namespace officeai_server_app
                     return;
 
                 Dispatcher.Invoke(() => _MainPageVM.CheckOllamaServer.ServerCanBeRun = false);
-                SetStatusTextAsync(_App.LangMgrGetStr("FetchingOllamaServerConfig"));
+                SetStatusText(_App.LangMgrGetStr("FetchingOllamaServerConfig"));
 
                 // 检测是否支持 /api/tags 以显示模型
                 bool isTagsSupported = await _HttpHelper.TestGetAsync($"{ollamaServerHost}/api/version");
                 if (isTagsSupported)
                 {
                     Dispatcher.Invoke(() => _MainPageVM.CheckOllamaServer.IsSupportAddModel = true);
-                    SetServerItemStatusAsync(
+                    SetServerItemStatus(
                         _MainPageVM.CheckOllamaServer,
                         ollamaServerHost,
                         true,
                         _App.LangMgrGetStr("Running"),
                         Brushes.Green);
-                    SetStatusTextAsync(_App.LangMgrGetStr("OllamaServerConfigSuccess"));
+                    SetStatusText(_App.LangMgrGetStr("OllamaServerConfigSuccess"));
                 }
                 else
                 {
@@ -332,24 +332,24 @@ namespace officeai_server_app
                     {
                         Dispatcher.Invoke(() => _MainPageVM.CheckOllamaServer.ServerCanBeRun = true);
 
-                        SetServerItemStatusAsync(
+                        SetServerItemStatus(
                             _MainPageVM.CheckOllamaServer,
                             ollamaServerHost,
                             false,
                             _App.LangMgrGetStr("NotRunning"),
                             Brushes.Red);
-                        SetStatusTextAsync(_App.LangMgrGetStr("ServiceIsNotRunning",
+                        SetStatusText(_App.LangMgrGetStr("ServiceIsNotRunning",
                             new object[] { "ollama" }));
                     }
                     else
                     {
-                        SetServerItemStatusAsync(
+                        SetServerItemStatus(
                             _MainPageVM.CheckOllamaServer,
                             ollamaServerHost,
                             false,
                             _App.LangMgrGetStr("NotInstalled"),
                             Brushes.Red);
-                        SetStatusTextAsync(_App.LangMgrGetStr("ServiceIsNotInstalled",
+                        SetStatusText(_App.LangMgrGetStr("ServiceIsNotInstalled",
                             new object[] { "ollama" }));
                     }
 
@@ -357,7 +357,7 @@ namespace officeai_server_app
             }
             catch (Exception ex)
             {
-                SetStatusTextAsync(_App.LangMgrGetStr("ServiceNotRunningOrInstalled",
+                SetStatusText(_App.LangMgrGetStr("ServiceNotRunningOrInstalled",
                             new object[] { "ollama" }) + ex.Message);
             }
         }
@@ -369,19 +369,19 @@ namespace officeai_server_app
                 if (string.IsNullOrEmpty(lmStudioServerHost))
                     return;
 
-                SetStatusTextAsync("正在检测LMStudio服务器配置...");
+                SetStatusText("正在检测LMStudio服务器配置...");
                 Dispatcher.Invoke(() => _MainPageVM.CheckLMStudioServer.ServerCanBeRun = false);
                 // 检测是否支持 /v1/models 以显示模型
                 bool areModelsSupported = await _HttpHelper.TestGetAsync($"{lmStudioServerHost}/v1/models");
                 if (areModelsSupported)
                 {
-                    SetServerItemStatusAsync(
+                    SetServerItemStatus(
                         _MainPageVM.CheckLMStudioServer,
                         lmStudioServerHost,
                         true,
                         "运行中",
                         Brushes.Green);
-                    SetStatusTextAsync("LMStudio服务器配置正确");
+                    SetStatusText("LMStudio服务器配置正确");
                 }
                 else
                 {
@@ -389,28 +389,28 @@ namespace officeai_server_app
                     if (File.Exists(_LMStudioServerExePath))
                     {
                         Dispatcher.Invoke(() => _MainPageVM.CheckLMStudioServer.ServerCanBeRun = true);
-                        SetServerItemStatusAsync(
+                        SetServerItemStatus(
                             _MainPageVM.CheckLMStudioServer,
                             lmStudioServerHost,
                             false,
                             "未运行",
                             Brushes.Red);
-                        SetStatusTextAsync("LMStudio服务器未运行或非默认端口运行");
+                        SetStatusText("LMStudio服务器未运行或非默认端口运行");
                     } else
                     {
-                        SetServerItemStatusAsync(
+                        SetServerItemStatus(
                             _MainPageVM.CheckLMStudioServer,
                             lmStudioServerHost,
                             false,
                             "未安装",
                             Brushes.Red);
-                        SetStatusTextAsync("LMStudio服务器未安装");
+                        SetStatusText("LMStudio服务器未安装");
                     }
                 }
             }
             catch (Exception ex)
             {
-                SetStatusTextAsync("检测LMStudio服务器配置失败:" + ex.Message);
+                SetStatusText("检测LMStudio服务器配置失败:" + ex.Message);
             }
         }
 
@@ -423,7 +423,7 @@ namespace officeai_server_app
 
             try
             {
-                SetStatusTextAsync("正在检测Server服务器配置...");
+                SetStatusText("正在检测Server服务器配置...");
                 // An empty address falls back to the default local port 11535. The status row is
                 // then written with this fallback value.
                 if (string.IsNullOrEmpty(serverHost))
@@ -434,13 +434,13 @@ namespace officeai_server_app
                 bool isServerConfigCorrect = await _HttpHelper.TestGetAsync(serverHost);
                 if (isServerConfigCorrect)
                 {
-                    SetServerItemStatusAsync(
+                    SetServerItemStatus(
                         _MainPageVM.CheckServer,
                         serverHost,
                         true,
                         "运行中",
                         Brushes.Green);
-                    SetStatusTextAsync("OfficeAI服务器配置正确");
+                    SetStatusText("OfficeAI服务器配置正确");
 
                     IsServerRunning = true;
                 }
@@ -455,23 +455,23 @@ namespace officeai_server_app
                         if (File.Exists(_OfficeAIServerExePath))
                         {
                             Dispatcher.Invoke(() => _MainPageVM.CheckServer.ServerCanBeRun = true);
-                            SetServerItemStatusAsync(
+                            SetServerItemStatus(
                                 _MainPageVM.CheckServer,
                                 serverHost,
                                 false,
                                 "未运行",
                                 Brushes.Red);
-                            SetStatusTextAsync("OfficeAI服务器未运行或非默认端口运行");
+                            SetStatusText("OfficeAI服务器未运行或非默认端口运行");
                         }
                         else
                         {
-                            SetServerItemStatusAsync(
+                            SetServerItemStatus(
                                 _MainPageVM.CheckServer,
                                 serverHost,
                                 false,
                                 "未安装",
                                 Brushes.Red);
-                            SetStatusTextAsync("OfficeAI服务器未安装");
+                            SetStatusText("OfficeAI服务器未安装");
                         }
                     }
 
@@ -489,7 +489,7 @@ namespace officeai_server_app
             }
             catch (Exception ex)
             {
-                SetStatusTextAsync("检测Server服务器配置失败:" + ex.Message);
+                SetStatusText("检测Server服务器配置失败:" + ex.Message);
             }
 
             return IsServerRunning;
@@ -715,7 +715,7 @@ namespace officeai_server_app
                         if (result)
                         {
                             serverStatus = true;
-                            SetServerItemStatusAsync(
+                            SetServerItemStatus(
                                    _MainPageVM.CheckServer,
                                    _MainPageVM.CheckServer.ServerHost,
                                    true,
@@ -745,7 +745,7 @@ namespace officeai_server_app
                     // server answers again.
                     if (!serverStatus)
                     {
-                        SetServerItemStatusAsync(
+                        SetServerItemStatus(
                                    _MainPageVM.CheckServer,
                                    _MainPageVM.CheckServer.ServerHost,
                                    false,
