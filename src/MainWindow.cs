@@ -49,7 +49,7 @@ namespace officeai_server_app
 
         private const string IniKeyServerAddress = "server_address";
 
-        private const string IniKeyOllaEnabled = "ollama_enabled";
+        private const string IniKeyOllamaEnabled = "ollama_enabled";
 
         private const string IniKeyOllamaAddress = "ollama_address";
 
@@ -224,7 +224,7 @@ namespace officeai_server_app
                 Hide();
             startListenMessagesTask();
 
-            var ollamaEnabled = _IniOp.ReadBool(IniSecGeneral, IniKeyOllaEnabled, true);
+            var ollamaEnabled = _IniOp.ReadBool(IniSecGeneral, IniKeyOllamaEnabled, true);
             var lmStudioEnabled = _IniOp.ReadBool(IniSecGeneral, IniKeyLMStudioEnabled, false);
             var ollamaServerHost = GetServerHostFromIni(IniKeyOllamaAddress, "http://127.0.0.1:11434");
             var lmStudioServerHost = GetServerHostFromIni(IniKeyLMStudioAddress, "http://127.0.0.1:1234");
@@ -558,7 +558,7 @@ namespace officeai_server_app
             {
                 _MainPageVM.CheckOllamaServer.ServerHost = "";
             }
-            _IniOp.WriteBool(IniSecGeneral, IniKeyOllaEnabled, _MainPageVM.CheckOllamaServer.IsServerEnabled);
+            _IniOp.WriteBool(IniSecGeneral, IniKeyOllamaEnabled, _MainPageVM.CheckOllamaServer.IsServerEnabled);
             _IniOp.WriteString(IniSecGeneral, IniKeyOllamaAddress, _MainPageVM.CheckOllamaServer.ServerHost);
 
             if (string.IsNullOrEmpty(_MainPageVM.CheckLMStudioServer.ServerHost))
