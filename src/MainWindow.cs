@@ -80,7 +80,7 @@ namespace officeai_server_app
 
             var version = Assembly.GetExecutingAssembly().GetName().Version;
             // The build number is padded to two digits, so version 1.2.3 is shown as "1.2.03".
-            var builddate = $"{version.Major}.{version.Minor}.{version.Build:D2}";
+            var versionText = $"{version.Major}.{version.Minor}.{version.Build:D2}";
             // The file sink is opened with shared set to true, so other processes can write the
             // same log. Each file is capped at 5 MB (1048576 * 5 = 5,242,880 bytes), a new file
             // starts each day or when the cap is reached, and at most 31 files are kept.
@@ -93,7 +93,7 @@ namespace officeai_server_app
                                     retainedFileCountLimit: 31)
                             .CreateLogger();
 
-            _AppLogger.Information("Office AI server GUI started，version: " + builddate);
+            _AppLogger.Information("Office AI server GUI started，version: " + versionText);
 
             _HttpHelper = new HttpHelper(_AppLogger);
             _IniOp = new IniOperations("config/server.ini", _AppLogger);
@@ -103,7 +103,7 @@ namespace officeai_server_app
             _OllamaServerExePath = Path.Combine(_LocalProgramsDir, "ollama", "ollama app.exe");
             _LMStudioServerExePath = Path.Combine(_LocalAppData, "LM-Studio", "LM Studio.exe");
 
-            Title = _App.LangMgrGetStr("AppTitle") + " v " + builddate;
+            Title = _App.LangMgrGetStr("AppTitle") + " v " + versionText;
         }
 
         /// <summary>
@@ -309,9 +309,9 @@ namespace officeai_server_app
                 Dispatcher.Invoke(() => _MainPageVM.CheckOllamaServer.ServerCanBeRun = false);
                 SetStatusText(_App.LangMgrGetStr("FetchingOllamaServerConfig"));
 
-                // 检测是否支持 /api/tags 以显示模型
-                bool isTagsSupported = await _HttpHelper.TestGetAsync($"{ollamaServerHost}/api/version");
-                if (isTagsSupported)
+                // 检测是否支持 /api/version 以显示添加模型
+                bool isVersionSupported = await _HttpHelper.TestGetAsync($"{ollamaServerHost}/api/version");
+                if (isVersionSupported)
                 {
                     Dispatcher.Invoke(() => _MainPageVM.CheckOllamaServer.IsSupportAddModel = true);
                     SetServerItemStatus(
