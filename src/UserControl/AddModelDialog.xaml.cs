@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -8,7 +10,7 @@ namespace officeai_server_app.UserControl
     /// <summary>
     /// AddModelDialog.xaml 的交互逻辑
     /// </summary>
-    public partial class AddModelDialog : System.Windows.Controls.Border
+    public partial class AddModelDialog : Border
     {
         public AddModelDialog()
         {
@@ -29,8 +31,8 @@ namespace officeai_server_app.UserControl
 
             // Only the per-user install location, LocalApplicationData\Programs\ollama, is
             // checked.
-            string strExePath = System.IO.Path.Combine(System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Programs"), "ollama", "ollama.exe");
-            if (!System.IO.File.Exists(strExePath))
+            string strExePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "ollama", "ollama.exe");
+            if (!File.Exists(strExePath))
             {
                 MessageBox.Show("ollama.exe不存在，请先安装ollama！");
                 return;
@@ -39,7 +41,7 @@ namespace officeai_server_app.UserControl
             // Quotes are stripped before wrapping the name in quotes, so the name always reaches
             // the runner as one argument to pull.
             string strArgs = string.Format("pull \"{0}\"", strInputValue.Replace("\"", string.Empty));
-            using (System.Diagnostics.Process process = new System.Diagnostics.Process
+            using (Process process = new Process
             {
                 StartInfo = { FileName = strExePath, Arguments = strArgs, UseShellExecute = false, CreateNoWindow = true }
             })
@@ -56,9 +58,7 @@ namespace officeai_server_app.UserControl
         private void FillModelNameBtn_Click(object sender, RoutedEventArgs e)
         {
             // Only the suggestion buttons use this handler, and their Content is the model name.
-            Button btn = sender as Button;
-            string textStr = btn.Content.ToString();
-            ModelNameInput.Text = textStr;
+            ModelNameInput.Text = ((Button)sender).Content.ToString();
         }
     }
 }
